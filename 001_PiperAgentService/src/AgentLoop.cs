@@ -264,11 +264,11 @@ public sealed class AgentLoop
         string why;
         switch (status)
         {
-            case SendStatus.InvalidCredentials:
+            case SendStatus.Unauthorized:
                 wait = TimeSpan.FromSeconds(AuthRetrySeconds);
                 why = "credenziali non valide (401)";
                 break;
-            case SendStatus.Forbidden:
+            case SendStatus.Revoked:
                 wait = TimeSpan.FromSeconds(AuthRetrySeconds);
                 why = "computer dismesso o revocato (403)";
                 break;
@@ -296,7 +296,7 @@ public sealed class AgentLoop
         wait = Jitter(wait);
         // The counter is shown only for the backoff statuses. Fixed-wait statuses always report
         // attempt 1.
-        _log.Warn($"{what}: {why}. Tentativo {(status is SendStatus.RateLimited or SendStatus.ServerError or SendStatus.Network ? _failures : 1)}; riprovo tra {wait.TotalSeconds:0} s.");
+        _log.Warn($"{what}: {why}. Tentativo {(status is SendStatus.RateLimited or SendStatus.ServerError or SendStatus.NetworkError ? _failures : 1)}; riprovo tra {wait.TotalSeconds:0} s.");
         return wait;
     }
 

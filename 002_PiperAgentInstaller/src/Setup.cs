@@ -348,18 +348,18 @@ public static class Setup
             Computer = computer
         }).GetAwaiter().GetResult();
 
-        if (result.Status != SendStatus.Sent || result.Value == null)
+        if (result.Status != SendStatus.Ok || result.Value == null)
         {
             // "No code" and "rejected" both mean enrollment is switched off on the server (16).
             // Every other failure, network problems included, exits with 11.
-            bool notActive = result.Status is SendStatus.NoCode or SendStatus.Rejected;
+            bool notActive = result.Status is SendStatus.Unauthorized or SendStatus.Rejected;
             string msg = result.Status switch
             {
-                SendStatus.NoCode or SendStatus.Rejected =>
+                SendStatus.Unauthorized or SendStatus.Rejected =>
                     "La registrazione di nuovi computer non è attiva in questo momento. "
                     + "Contatta Mario Rossi e riprova più tardi.",
                 SendStatus.RateLimited => "Troppi tentativi ravvicinati. Attendi qualche minuto e riprova.",
-                SendStatus.NetworkError or SendStatus.Timeout =>
+                SendStatus.NetworkError =>
                     "Non riesco a contattare il server di PiperAgent (agent.server.example). "
                     + "Controlla che il computer sia connesso a Internet e riprova.",
                 _ => "Il server ha rifiutato la registrazione di questo computer."
@@ -517,7 +517,7 @@ public static class Setup
             SmbiosUuid = inventory.Computer.SmbiosUuid,
             SerialNumber = inventory.Computer.SerialNumber
         }, cts.Token);
-        if (hb.Status != SendStatus.Sent || hb.Value == null)
+        if (hb.Status != SendStatus.Ok || hb.Value == null)
         {
             log.Warn($"Primo heartbeat non riuscito ({hb.Status} {hb.Detail}): il servizio e' attivo e riprovera'.");
             return;
@@ -527,7 +527,7 @@ public static class Setup
         if (hb.Value.SendInventory)
         {
             var send = await client.SendInventoryAsync(state, inventory, cts.Token);
-            if (send.Status == SendStatus.Sent)
+            if (send.Status == SendStatus.Ok)
             {
                 // Hash and time are saved only after a successful send, so a failed first send
                 // leaves the inventory still due.

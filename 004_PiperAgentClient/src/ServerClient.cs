@@ -63,12 +63,12 @@ public sealed class ServerClient : IDisposable
             {
                 case HttpStatusCode.OK:
                     // Only 200 reads a body; any other 2xx status falls to the default branch and
-                    // reports TransportError.
+                    // reports ServerError.
                     return new SendResult<T>(SendStatus.Ok, await resp.Content.ReadFromJsonAsync<T>(Json, ct));
                 case HttpStatusCode.Unauthorized:
                     return new SendResult<T>(SendStatus.Unauthorized, default);
                 case HttpStatusCode.Forbidden:
-                    return new SendResult<T>(SendStatus.Forbidden, default);
+                    return new SendResult<T>(SendStatus.Revoked, default);
                 case HttpStatusCode.Conflict:
                     return new SendResult<T>(SendStatus.Conflict, default);
                 case HttpStatusCode.TooManyRequests:
@@ -78,16 +78,16 @@ public sealed class ServerClient : IDisposable
                 case HttpStatusCode.UnprocessableEntity:
                     // Client-side rejections carry the numeric status as the detail, for example
                     // "413" for an oversized body.
-                    return new SendResult<T>(SendStatus.BadRequest, default, ((int)resp.StatusCode).ToString());
+                    return new SendResult<T>(SendStatus.Rejected, default, ((int)resp.StatusCode).ToString());
                 default:
-                    return new SendResult<T>(SendStatus.TransportError, default, ((int)resp.StatusCode).ToString());
+                    return new SendResult<T>(SendStatus.ServerError, default, ((int)resp.StatusCode).ToString());
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException)
         {
-            // Network failures, timeouts and unparseable response JSON all map to TransportError,
+            // Network failures, timeouts and unparseable response JSON all map to NetworkError,
             // with the exception type and message as the detail.
-            return new SendResult<T>(SendStatus.TransportError, default, ex.GetType().Name + ": " + ex.Message);
+            return new SendResult<T>(SendStatus.NetworkError, default, ex.GetType().Name + ": " + ex.Message);
         }
     }
 
