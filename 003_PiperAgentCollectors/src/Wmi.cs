@@ -10,7 +10,7 @@ internal static class Wmi
         var rows = new List<Dictionary<string, object?>>();
         // ReturnImmediately is false so the full result set is fetched within the timeout before
         // enumeration begins.
-        var options = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(timeoutSeconds), ReturnImmediately = false };
+        var options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(timeoutSeconds), ReturnImmediately = false };
         using var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(query), options);
         foreach (var mo in searcher.Get())
         using (mo)
