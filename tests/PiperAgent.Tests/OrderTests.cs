@@ -1,16 +1,11 @@
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using PiperAgent.Client;
 using PiperAgent.Contract;
 using PiperAgent.Service;
 
 namespace PiperAgent.Tests;
 
-public sealed class OrderTests : IDisposable
+public sealed class OrderTests
 {
-    private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private string PublicKey => Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
     private static readonly Guid Device = Guid.NewGuid();
     private static readonly DateTime Now = DateTime.UtcNow;
 
@@ -28,15 +23,14 @@ public sealed class OrderTests : IDisposable
             Printer = new PrinterOrder { Ip = "192.168.1.50", ReferenceIp = "192.168.1.49", Name = "Ufficio (piano 1)", Driver = "Kyocera KX", Duplex = "lato-lungo", Color = true },
         };
         change?.Invoke(m);
-        var text = JsonSerializer.Serialize(m, JsonSerializerOptions.Web);
-        var sig = _key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-        return new OrderInfo { Manifest = text, Signature = Convert.ToBase64String(sig) };
+        var (text, sig) = TestKey.Sign(m);
+        return new OrderInfo { Manifest = text, Signature = sig };
     }
 
     [Fact]
     public void A_signed_printer_order_for_this_device_passes()
     {
-        var r = OrderVerifier.Verify(Signed(), Device, Now, PublicKey);
+        var r = OrderVerifier.Verify(Signed(), Device, Now, TestKey.PublicKey);
 
         Assert.Null(r.Error);
         Assert.True(r.Signed);
@@ -63,7 +57,7 @@ public sealed class OrderTests : IDisposable
         };
 
         foreach (var (order, device, error) in cases)
-            Assert.Equal(error, OrderVerifier.Verify(order, device, Now, PublicKey).Error);
+            Assert.Equal(error, OrderVerifier.Verify(order, device, Now, TestKey.PublicKey).Error);
     }
 
     [Fact]
@@ -78,6 +72,4 @@ public sealed class OrderTests : IDisposable
         Assert.Contains("Ordine ignorato: firma non valida.", temp.Text());
         Assert.Empty(server.Requests);
     }
-
-    public void Dispose() => _key.Dispose();
 }

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using PiperAgent.Client;
 using PiperAgent.Contract;
@@ -9,8 +7,6 @@ namespace PiperAgent.Tests;
 
 public sealed class UpdateTests : AgentStateTest
 {
-    private static readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private static string PublicKey => Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
     private const string Sha = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
 
     /// <summary>Un manifest valido per la 0.7.0, modificato da change e firmato con la chiave del test.</summary>
@@ -18,15 +14,13 @@ public sealed class UpdateTests : AgentStateTest
     {
         var m = new UpdateManifest { Version = "0.7.0", Sha256 = Sha, Size = 5_000_000, Url = "/download/PiperAgent-0.7.0.exe", Channel = "stabile" };
         change?.Invoke(m);
-        var text = JsonSerializer.Serialize(m, JsonSerializerOptions.Web);
-        var sig = _key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-        return (text, Convert.ToBase64String(sig));
+        return TestKey.Sign(m);
     }
 
     private UpdateVerifier.Result Verify(Action<UpdateManifest>? change = null)
     {
         var (text, sig) = Signed(change);
-        return UpdateVerifier.Verify(text, sig, PublicKey);
+        return UpdateVerifier.Verify(text, sig, TestKey.PublicKey);
     }
 
     [Fact]
