@@ -90,12 +90,14 @@ public sealed class AgentState
             // Taking ownership can fail when the process lacks the privilege; the catch then still
             // applies the protected ACL without changing the owner.
             dir.SetAccessControl(Regole(system, admins, withOwner: true));
-            if (!atWork) ResetContent(dir, admins);
         }
         catch (Exception)
         {
             dir.SetAccessControl(Regole(system, admins, withOwner: false));
         }
+        // Outside the catch: a child that cannot be reset stops the write instead of leaving a
+        // foreign file (a planted .tmp, say) with its own owner and ACL.
+        if (!atWork) ResetContent(dir, admins);
     }
 
     private static DirectorySecurity Regole(System.Security.Principal.SecurityIdentifier system,

@@ -39,6 +39,6 @@ public static class OrderFiles
                 ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(FilePath)) ?? new()
                 : new();
         }
-        catch { return new(); }
+        catch (FileNotFoundException) { return new(); }
     }
 }

@@ -83,10 +83,12 @@ public sealed class ServerClient : IDisposable
                     return new SendResult<T>(SendStatus.ServerError, default, ((int)resp.StatusCode).ToString());
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException
+                                   || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             // Network failures, timeouts and unparseable response JSON all map to NetworkError,
-            // with the exception type and message as the detail.
+            // with the exception type and message as the detail. The caller's own cancellation
+            // propagates.
             return new SendResult<T>(SendStatus.NetworkError, default, ex.GetType().Name + ": " + ex.Message);
         }
     }

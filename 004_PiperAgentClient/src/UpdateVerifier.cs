@@ -56,9 +56,8 @@ public static class UpdateVerifier
 
             var m = JsonSerializer.Deserialize<UpdateManifest>(manifestText, Json);
             if (m is null) return new Result(null, "manifest illeggibile");
-            // A negative Build would mean a two-part version; rejecting it makes "0.6" fail here
-            // even though Norm treats it like "0.6.0".
-            if (!Version.TryParse(m.Version, out var v) || v.Build < 0) return new Result(null, "versione non valida");
+            // A two-part version such as "0.6" is accepted: Norm treats it like "0.6.0".
+            if (!Version.TryParse(m.Version, out _)) return new Result(null, "versione non valida");
             if (!Hex64.IsMatch(m.Sha256 ?? "")) return new Result(null, "impronta non valida");
             // The size must be between 1,000,000 and 400,000,000 bytes, inclusive.
             if (m.Size is < 1_000_000 or > 400_000_000) return new Result(null, "dimensione non plausibile");

@@ -35,7 +35,9 @@ public sealed class UpdateTests : AgentStateTest
         Assert.Equal("dimensione non plausibile", Verify(m => m.Size = 999_999).Error);
         Assert.Equal("dimensione non plausibile", Verify(m => m.Size = 400_000_001).Error);
         Assert.Equal("canale non valido", Verify(m => m.Channel = "beta").Error);
-        Assert.Equal("versione non valida", Verify(m => m.Version = "0.7").Error);
+        Assert.Equal("versione non valida", Verify(m => m.Version = "0.7.x").Error);
+        // La versione a due parti vale come "0.7.0".
+        Assert.Null(Verify(m => m.Version = "0.7").Error);
     }
 
     [Fact]
