@@ -297,7 +297,7 @@ public static class Setup
         // Up to 15 rounds. Each round removes the folder and exits once it is gone, otherwise
         // pings three times, about 2 s. That is roughly 30 s in total, long enough for this
         // process to exit and release its own exe.
-        string cmd = $"for /l %i in (1,1,15) do (rmdir /s /q \"{InstallDir}\" 2>nul & if not exist \"{InstallDir}\" exit /b 0 & ping -n 3 127.0.0.1 >nul)";
+        string cmd = $"for /l %i in (1,1,15) do (rmdir /s /q \"{InstallDir}\" 2>nul & (if not exist \"{InstallDir}\" exit /b 0) & ping -n 3 127.0.0.1 >nul)";
         var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"))
         {
             Arguments = "/d /c \"" + cmd + "\"",
@@ -710,7 +710,7 @@ public static class Setup
             }
 
             // Dopo l'uscita un cmd.exe cancella entrambe le cartelle, stato di registrazione compreso.
-            string cmd = $"for /l %i in (1,1,20) do (rmdir /s /q \"{InstallDir}\" 2>nul & rmdir /s /q \"{AgentState.Directory}\" 2>nul & if not exist \"{InstallDir}\" if not exist \"{AgentState.Directory}\" exit /b 0 & ping -n 3 127.0.0.1 >nul)";
+            string cmd = $"for /l %i in (1,1,20) do (rmdir /s /q \"{InstallDir}\" 2>nul & rmdir /s /q \"{AgentState.Directory}\" 2>nul & (if not exist \"{InstallDir}\" if not exist \"{AgentState.Directory}\" exit /b 0) & ping -n 3 127.0.0.1 >nul)";
             var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"))
             {
                 Arguments = "/d /c \"" + cmd + "\"",

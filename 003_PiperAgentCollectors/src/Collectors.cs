@@ -138,7 +138,7 @@ internal static class HardwareCollector
 
     private static string? MemType(long? t) => t switch
     {
-        20 => "DDR", 21 => "DDR2", 24 => "DDR3", 26 => "DDR4", 34 => "DDR5",
+        18 => "DDR", 19 => "DDR2", 24 => "DDR3", 26 => "DDR4", 34 => "DDR5",
         35 => "LPDDR5", 30 => "LPDDR4", null => null, _ => "tipo" + t,
     };
 
@@ -177,7 +177,7 @@ internal static class HardwareCollector
     private static string? BusType(long? v) => v switch
     {
         3 => "ATA", 7 => "USB", 8 => "RAID", 10 => "SAS", 11 => "SATA", 12 => "SD",
-        16 => "SAS", 17 => "NVMe", 18 => "SCM", null => null, _ => "bus" + v,
+        16 => "Storage Spaces", 17 => "NVMe", 18 => "SCM", null => null, _ => "bus" + v,
     };
 
     private static string? Health(long? v) => v switch
@@ -256,7 +256,7 @@ public static class InventoryBuilder
     {
         var sw = Stopwatch.StartNew();
         var inv = new Inventory { CollectedAtUtc = DateTime.UtcNow };
-        var id = WindowsIdentity.GetCurrent();
+        using var id = WindowsIdentity.GetCurrent();
         inv.Agent = new AgentInfo { Version = agentVersion, RunningAs = id.Name, IsSystem = id.IsSystem };
 
         // SID -> utente delle sessioni attive o disconnesse, per le

@@ -60,7 +60,7 @@ internal static class PrinterCollector
                         Name = fullName,
                         Port = fullName,
                         Network = true, Virtual = false, Scope = scope,
-                        IsDefault = defaultName is not null && (defaultName.Equals(fullName, StringComparison.OrdinalIgnoreCase) || defaultName.Contains(shareName, StringComparison.OrdinalIgnoreCase)),
+                        IsDefault = defaultName is not null && (defaultName.Equals(fullName, StringComparison.OrdinalIgnoreCase) || defaultName.EndsWith("\\" + shareName, StringComparison.OrdinalIgnoreCase)),
                     });
                 }
             }

@@ -43,9 +43,8 @@ public static class Sessions
     private static bool QueryRemote(int sessionId)
     {
         if (!WTSQuerySessionInformation(nint.Zero, sessionId, WTSIsRemoteSession, out var p, out var bytes)) return false;
-        // The flag is read only when at least two bytes came back, so a short or empty buffer
-        // reports false instead of reading past it.
-        try { return bytes >= sizeof(ushort) && Marshal.ReadInt16(p) != 0; }
+        // The flag is a one-byte BOOLEAN: an empty buffer reports false instead of reading past it.
+        try { return bytes >= sizeof(byte) && Marshal.ReadByte(p) != 0; }
         finally { WTSFreeMemory(p); }
     }
 

@@ -12,7 +12,8 @@ internal static class Wmi
         // enumeration begins.
         var options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(timeoutSeconds), ReturnImmediately = false };
         using var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(query), options);
-        foreach (var mo in searcher.Get())
+        using var results = searcher.Get();
+        foreach (var mo in results)
         using (mo)
         {
             // Lookups ignore case, so Str("name") finds a "Name" property.
