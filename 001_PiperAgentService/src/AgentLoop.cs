@@ -113,7 +113,8 @@ public sealed class AgentLoop
     {
         var st = AgentState.Load();
         // Override locale dell'intervallo di heartbeat: ha priorita' sul valore restituito dal server.
-        var heartbeatOverride = st?.HeartbeatSecondsOverride;
+        // Zero o negativo vale come assente, altrimenti il ciclo girerebbe senza attesa.
+        var heartbeatOverride = st?.HeartbeatSecondsOverride > 0 ? st.HeartbeatSecondsOverride : null;
         // Without a loaded, registered state nothing can authenticate. The check repeats every 600
         // s, or every override interval, with jitter.
         if (st is null || !st.IsRegistered)

@@ -24,7 +24,7 @@ public static class ServiceInstaller
     /// </summary>
     public static Action<string> Out { get; set; } = Console.WriteLine;
 
-    public static bool Exists() => Find() != null;
+    public static bool Exists() { using var s = Find(); return s != null; }
     /// <summary>
     /// Refresh is required because a ServiceController caches Status from the moment it was
     /// created.
@@ -63,7 +63,7 @@ public static class ServiceInstaller
         // The path is quoted, so a folder with spaces such as Program Files is not split at the
         // space by the SCM.
         var bin = $"\"{exePath}\" --service";
-        var existing = Find();
+        using var existing = Find();
         if (existing != null)
         {
             Out("Servizio gia' presente: aggiorno la configurazione (nessun secondo servizio).");
@@ -94,7 +94,7 @@ public static class ServiceInstaller
 
     public static int Uninstall()
     {
-        var svc = Find();
+        using var svc = Find();
         if (svc == null) { Out("Il servizio " + ServiceHost.ServiceName + " non e' installato."); return 0; }
         StopAndWait(svc);
         // StopAndWait swallows errors, so delete can run on a service that is still running; the
@@ -106,7 +106,7 @@ public static class ServiceInstaller
 
     public static int Status()
     {
-        var svc = Find();
+        using var svc = Find();
         if (svc == null) { Out("Il servizio " + ServiceHost.ServiceName + " non e' installato."); return 1; }
         Out($"Servizio {ServiceHost.ServiceName}: {svc.Status}");
         // Sc prints the output of "qc" even on success, so Status shows the full configuration.
@@ -119,7 +119,13 @@ public static class ServiceInstaller
     /// not exist; the comparison ignores case, as SCM names do.
     /// </summary>
     private static ServiceController? Find()
-        => ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals(ServiceHost.ServiceName, StringComparison.OrdinalIgnoreCase));
+    {
+        var all = ServiceController.GetServices();
+        var match = all.FirstOrDefault(s => s.ServiceName.Equals(ServiceHost.ServiceName, StringComparison.OrdinalIgnoreCase));
+        // Every controller but the match is released here; the caller disposes the match.
+        foreach (var s in all) if (s != match) s.Dispose();
+        return match;
+    }
 
     private static void StopAndWait(ServiceController svc)
     {
