@@ -35,7 +35,8 @@ internal static class SecurityCollector
         var timings = inv.Agent.TimingsMs;
         // BitLocker and TPM are read only when this flag is true. Without elevation each one
         // records an access error instead.
-        var elevated = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        using var identity = WindowsIdentity.GetCurrent();
+        var elevated = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
         var s = new SecurityInfo
         {
             FirewallDomain = FirewallEnabled("DomainProfile"),
