@@ -50,7 +50,7 @@ public static class Setup
         {
             ui.Error("È già in corso un'altra installazione di PiperAgent. Attendi che finisca e riprova.",
                      "PiperAgent");
-            return 15;
+            return ExitCodes.Other;
         }
 
         var log = new FileLog(null, "installazione");
@@ -70,8 +70,8 @@ public static class Setup
         catch (Exception ex)
         {
             log.Error($"Errore imprevisto: {ex}");
-            ui.Error(Failure(15, "Si è verificato un errore imprevisto durante l'installazione."), "PiperAgent");
-            return 15;
+            ui.Error(Failure(ExitCodes.Other, "Si è verificato un errore imprevisto durante l'installazione."), "PiperAgent");
+            return ExitCodes.Other;
         }
     }
 
@@ -89,7 +89,7 @@ public static class Setup
         if (installedVersion != null && Version.TryParse(version, out var incoming)
             && Norm(installedVersion) > Norm(incoming))
         {
-            throw new SetupException(12,
+            throw new SetupException(ExitCodes.DowngradeRefused,
                 $"Su questo computer c'è già una versione più recente di PiperAgent ({installedVersion.ToString(3)}): questo programma è più vecchio ({version}) e non viene installato.",
                 $"downgrade rifiutato: installata {installedVersion}, setup {version}");
         }
@@ -107,7 +107,7 @@ public static class Setup
         if (!ui.Confirm(question, "PiperAgent"))
         {
             log.Info("Annullato dall'utente.");
-            return 14;
+            return ExitCodes.CancelledOrUacDenied;
         }
 
         // Registrazione senza codice; un computer già registrato salta questo passaggio.
@@ -138,7 +138,7 @@ public static class Setup
             int sc = ServiceInstaller.Install(InstalledExe);
             if (sc != 0)
             {
-                throw new SetupException(13,
+                throw new SetupException(ExitCodes.ServiceError,
                     "Non è stato possibile installare o avviare il servizio di Windows di PiperAgent.",
                     $"ServiceInstaller.Install ha restituito {sc}");
             }
@@ -166,7 +166,7 @@ public static class Setup
         // fails with 13 and is left in place.
         if (!ServiceInstaller.IsRunning())
         {
-            throw new SetupException(13,
+            throw new SetupException(ExitCodes.ServiceError,
                 "Il servizio di PiperAgent è stato installato ma non risulta in esecuzione.",
                 "servizio non in esecuzione dopo l'installazione");
         }
@@ -175,7 +175,7 @@ public static class Setup
         var loaded = LoadValidState(log);
         if (loaded == null)
         {
-            throw new SetupException(15,
+            throw new SetupException(ExitCodes.Other,
                 "Lo stato di registrazione non risulta valido dopo l'installazione.",
                 "stato non valido in verifica finale");
         }
@@ -191,7 +191,7 @@ public static class Setup
         {
             Console.WriteLine("OK: installazione completata.");
         }
-        return 0;
+        return ExitCodes.Ok;
     }
 
     /// <summary>Disinstallazione silenziosa: <c>--uninstall [--keep-state]</c>.</summary>
@@ -211,14 +211,14 @@ public static class Setup
             : "Rimuovere PiperAgent da questo computer?\n\nVerranno cancellati anche lo stato di registrazione e i log (C:\\ProgramData\\PiperAgent).\n\nPremi OK per rimuovere, Annulla per uscire.";
         if (!ui.Confirm(question, "Disinstalla PiperAgent"))
         {
-            return 14;
+            return ExitCodes.CancelledOrUacDenied;
         }
 
         using var mutex = AcquireMutex();
         if (mutex == null)
         {
             ui.Error("È in corso un'altra operazione di PiperAgent. Attendi che finisca e riprova.", "PiperAgent");
-            return 15;
+            return ExitCodes.Other;
         }
 
         var log = new FileLog(null, "installazione");
@@ -233,7 +233,7 @@ public static class Setup
                 int sc = ServiceInstaller.Uninstall();
                 if (sc != 0)
                 {
-                    throw new SetupException(13,
+                    throw new SetupException(ExitCodes.ServiceError,
                         "Non è stato possibile rimuovere il servizio di PiperAgent.",
                         $"ServiceInstaller.Uninstall ha restituito {sc}");
                 }
@@ -262,7 +262,7 @@ public static class Setup
             {
                 Console.WriteLine("OK: disinstallazione completata.");
             }
-            return 0;
+            return ExitCodes.Ok;
         }
         catch (SetupException se)
         {
@@ -273,8 +273,8 @@ public static class Setup
         catch (Exception ex)
         {
             log.Error($"Errore imprevisto: {ex}");
-            ui.Error(Failure(15, "Si è verificato un errore imprevisto durante la disinstallazione."), "PiperAgent");
-            return 15;
+            ui.Error(Failure(ExitCodes.Other, "Si è verificato un errore imprevisto durante la disinstallazione."), "PiperAgent");
+            return ExitCodes.Other;
         }
     }
 
@@ -364,7 +364,7 @@ public static class Setup
                     + "Controlla che il computer sia connesso a Internet e riprova.",
                 _ => "Il server ha rifiutato la registrazione di questo computer."
             };
-            throw new SetupException(notActive ? 16 : 11, msg,
+            throw new SetupException(notActive ? ExitCodes.RegistrationRefused : ExitCodes.EnrollFailed, msg,
                 $"registrazione non riuscita: {result.Status} {result.Detail}");
         }
 
@@ -390,7 +390,7 @@ public static class Setup
         // runs the exe from here.
         if (ServiceInstaller.IsFolderWritableByUsers(InstallDir))
         {
-            throw new SetupException(15,
+            throw new SetupException(ExitCodes.Other,
                 "La cartella di installazione non è protetta: per sicurezza PiperAgent non viene installato.",
                 InstallDir + " scrivibile da utenti non amministratori");
         }
@@ -404,7 +404,7 @@ public static class Setup
             log.Info("Servizio esistente: lo fermo per l'aggiornamento sul posto.");
             if (!ServiceInstaller.Stop())
             {
-                throw new SetupException(13,
+                throw new SetupException(ExitCodes.ServiceError,
                     "Non è stato possibile fermare il servizio PiperAgent già presente.",
                     "stop del servizio esistente non riuscito");
             }
@@ -440,7 +440,7 @@ public static class Setup
             {
                 ServiceInstaller.Start();
             }
-            throw new SetupException(15,
+            throw new SetupException(ExitCodes.Other,
                 "Non è stato possibile copiare i file di PiperAgent.",
                 "copia non riuscita: " + ex.GetType().Name + " " + ex.Message);
         }
@@ -557,7 +557,7 @@ public static class Setup
             using var process = Process.Start(psi);
             if (process == null)
             {
-                return 14;
+                return ExitCodes.CancelledOrUacDenied;
             }
             process.WaitForExit();
             return process.ExitCode;
@@ -568,7 +568,7 @@ public static class Setup
             {
                 Console.WriteLine("Annullato: permessi di amministratore negati.");
             }
-            return 14;
+            return ExitCodes.CancelledOrUacDenied;
         }
         catch (Exception ex)
         {
@@ -576,7 +576,7 @@ public static class Setup
             {
                 Console.WriteLine("Impossibile ottenere i permessi di amministratore: " + ex.Message);
             }
-            return 15;
+            return ExitCodes.Other;
         }
     }
 
@@ -662,7 +662,7 @@ public static class Setup
         $"{detail}\n\nInstallazione non riuscita (errore E{code})." +
         $"\nSe il problema continua, invia a Mario il file di log più recente nella cartella C:\\ProgramData\\PiperAgent\\log (installazione-{DateTime.Now:yyyyMMdd}.log).";
 
-    /// <summary>Comando <c>--remove</c>, lanciato dall'eseguibile nella cartella degli aggiornamenti su
+    /// <summary>Comando <c>--remove-self</c>, lanciato dall'eseguibile nella cartella degli aggiornamenti su
     /// richiesta del server: ferma e rimuove il servizio, rimuove la voce "App e funzionalita'" e affida a
     /// un cmd.exe la cancellazione delle cartelle dopo l'uscita. Nessuna finestra. Codici: 0 partita,
     /// 13 servizio non rimosso, 14 niente permessi, 15 errore.</summary>
@@ -670,18 +670,18 @@ public static class Setup
     {
         if (!AgentState.IsAdministrator())
         {
-            return 14;
+            return ExitCodes.CancelledOrUacDenied;
         }
         // La rimozione passa solo dall'eseguibile nella cartella degli aggiornamenti, mai da quello installato.
         if (!SamePath(Path.GetDirectoryName(Environment.ProcessPath)!, UpdateFiles.Dir))
         {
-            return 15;
+            return ExitCodes.Other;
         }
 
         using var mutex = AcquireMutex();
         if (mutex == null)
         {
-            return 15;
+            return ExitCodes.Other;
         }
 
         var log = new FileLog(null, "rimozione");
@@ -696,7 +696,7 @@ public static class Setup
                 if (sc != 0)
                 {
                     log.Error($"ServiceInstaller.Uninstall ha restituito {sc}: rimozione interrotta.");
-                    return 13;
+                    return ExitCodes.ServiceError;
                 }
                 log.Info("Servizio rimosso.");
             }
@@ -720,12 +720,12 @@ public static class Setup
             };
             Process.Start(psi)?.Dispose();
             log.Info("Cancellazione di Program Files e ProgramData pianificata dopo l'uscita: PiperAgent rimosso.");
-            return 0;
+            return ExitCodes.Ok;
         }
         catch (Exception ex)
         {
             log.Error("Rimozione interrotta: " + ex.GetType().Name + ": " + ex.Message);
-            return 15;
+            return ExitCodes.Other;
         }
     }
 
@@ -736,13 +736,13 @@ public static class Setup
     {
         if (!AgentState.IsAdministrator())
         {
-            return 14;
+            return ExitCodes.CancelledOrUacDenied;
         }
 
         using var mutex = AcquireMutex();
         if (mutex == null)
         {
-            return 15;
+            return ExitCodes.Other;
         }
 
         var log = new FileLog(null, "aggiornamento");
@@ -756,7 +756,7 @@ public static class Setup
         catch (Exception ex)
         {
             log.Error("Aggiornamento interrotto: " + ex.GetType().Name + ": " + ex.Message);
-            return 15;
+            return ExitCodes.Other;
         }
     }
 
@@ -766,7 +766,7 @@ public static class Setup
         if (!SamePath(Path.GetDirectoryName(source)!, UpdateFiles.Dir))
         {
             log.Error("Il programma non si trova nella cartella degli aggiornamenti: rifiutato.");
-            return 15;
+            return ExitCodes.Other;
         }
 
         // Le prove, una alla volta: manifest firmato, versione del manifest uguale alla propria,
@@ -775,20 +775,19 @@ public static class Setup
         string signature = File.ReadAllText(Path.Combine(UpdateFiles.Dir, "manifest.sig")).Trim();
         // The manifest counts only if its signature checks against this embedded public key. Any
         // error leaves Manifest null.
-        var verified = UpdateVerifier.Verify(manifestJson, signature,
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEE4devQP8jtzAOQquoTJhHtCFJJ6eLl03h3eJsdtPiKVYoAn4dUByJQsRDPJ2aFfL+kftvcVUnhxvQ0tNIng+Lw==");
+        var verified = UpdateVerifier.Verify(manifestJson, signature, UpdateVerifier.PublicKeyBase64);
         var manifest = verified.Manifest;
         if (manifest == null)
         {
             log.Error("Manifest non valido: " + verified.Error + ".");
-            return 15;
+            return ExitCodes.Other;
         }
         // The signed manifest must name this exact version, so a valid signature for another build
         // cannot be reused with this exe.
         if (!UpdateFiles.Same(manifest.Version, version))
         {
             log.Error($"La versione di questo programma ({version}) non e' quella del manifest ({manifest.Version}).");
-            return 15;
+            return ExitCodes.Other;
         }
         string actual;
         // Hashes the exact file being run. The share flags let the file be opened even while other
@@ -801,14 +800,14 @@ public static class Setup
         if (!string.Equals(actual, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             log.Error("L'impronta di questo programma non corrisponde al manifest firmato.");
-            return 15;
+            return ExitCodes.Other;
         }
 
         var installedVersion = ReadVersion(InstalledExe);
         if (installedVersion == null || !ServiceInstaller.Exists())
         {
             log.Error("Nessuna installazione di PiperAgent da aggiornare.");
-            return 15;
+            return ExitCodes.Other;
         }
         // An equal version also ends here with 0, so a repeated update launch after success does
         // nothing.
@@ -816,7 +815,7 @@ public static class Setup
         {
             // L'aggiornamento è già avvenuto: si esce in silenzio.
             log.Warn("Installata gia' la " + installedVersion.ToString(3) + ": nulla da fare.");
-            return 0;
+            return ExitCodes.Ok;
         }
 
         // Si registra la versione da ripristinare e una copia del programma attuale.
@@ -853,9 +852,9 @@ public static class Setup
         // l'aggiornamento è fallito.
         if (failure == null)
         {
-            // This is the start time of the wait. Polling runs every 5 s for up to 30 minutes.
-            var deadline = DateTime.UtcNow;
-            while (DateTime.UtcNow - deadline < UpdateConfirmMax)
+            // Polling runs every 5 s for up to 30 minutes from the start of the wait.
+            var waitStart = DateTime.UtcNow;
+            while (DateTime.UtcNow - waitStart < UpdateConfirmMax)
             {
                 if (UpdateFiles.IsConfirmed(version))
                 {
@@ -864,7 +863,7 @@ public static class Setup
                 Thread.Sleep(5000);
                 // During the first 4 minutes a stopped service is tolerated while it starts. After
                 // that, a service that is not running and has not confirmed ends the wait early.
-                if (DateTime.UtcNow - deadline > TimeSpan.FromMinutes(4)
+                if (DateTime.UtcNow - waitStart > TimeSpan.FromMinutes(4)
                     && !ServiceInstaller.IsRunning()
                     && !UpdateFiles.IsConfirmed(version))
                 {
@@ -890,7 +889,7 @@ public static class Setup
             {
             }
             log.Info($"Aggiornamento riuscito: {previous} -> {version}.");
-            return 0;
+            return ExitCodes.Ok;
         }
 
         log.Error($"Aggiornamento non riuscito ({failure}): ripristino la versione {previous}.");
@@ -959,6 +958,6 @@ public static class Setup
             log.Error($"La copia di sicurezza della versione {previous} resta in {backup}.");
         }
         // 13 means the update failed. Success and "already up to date" both return 0.
-        return 13;
+        return ExitCodes.ServiceError;
     }
 }
