@@ -24,7 +24,7 @@ public static class OrderVerifier
     public const string InstallPrinter = "installa-stampante";
 
     // Chiave pubblica di firma degli ordini (P-256, SubjectPublicKeyInfo).
-    private const string OrderPublicKeyBase64 =
+    public const string OrderPublicKeyBase64 =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEE4devQP8jtzAOQquoTJhHtCFJJ6e" +
         "Ll03h3eJsdtPiKVYoAn4dUByJQsRDPJ2aFfL+kftvcVUnhxvQ0tNIng+Lw==";
 

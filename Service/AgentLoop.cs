@@ -286,10 +286,9 @@ public sealed class AgentLoop
                 // With a local override the base is the override rather than 60 s. The cap stays
                 // 1800 s either way. For example, 4 failures at base 60 give 60·2³ = 480 s.
                 wait = Backoff(st.HeartbeatSecondsOverride); // tetto 30 min; base dall'override
-                var what45 = status == SendStatus.RateLimited ? "troppe richieste (429)"
-                           : status == SendStatus.ServerError ? "errore del server (" + detail + ")"
-                           : "rete o server non raggiungibile (" + detail + ")";
-                why = what45;
+                why = status == SendStatus.RateLimited ? "troppe richieste (429)"
+                    : status == SendStatus.ServerError ? "errore del server (" + detail + ")"
+                    : "rete o server non raggiungibile (" + detail + ")";
                 break;
         }
         // Jitter sul ritardo anche negli stati di fallimento (stesso ±20 % del percorso di successo)

@@ -11,7 +11,7 @@ namespace PiperAgent.Service;
 public static class OrderManager
 {
     // Chiave pubblica per la verifica della firma degli ordini.
-    private const string OrderSigningPublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEE4devQP8jtzAOQquoTJhHtCFJJ6eLl03h3eJsdtPiKVYoAn4dUByJQsRDPJ2aFfL+kftvcVUnhxvQ0tNIng+Lw==";
+    private const string OrderSigningPublicKey = OrderVerifier.OrderPublicKeyBase64;
 
     public static async Task HandleAsync(ServerClient client, AgentState st, List<OrderInfo> orders, FileLog log, CancellationToken ct)
     {

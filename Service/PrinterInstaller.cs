@@ -79,7 +79,7 @@ catch { Esito 'errore' $_.Exception.Message }
     {
         // The server's Duplex value maps to a PrintTicket duplex option name; anything other than
         // the two known values, null included, becomes OneSided.
-        var op = p.Duplex switch
+        var duplex = p.Duplex switch
         {
             "lato-lungo" => "TwoSidedLongEdge",
             "lato-corto" => "TwoSidedShortEdge",
@@ -93,7 +93,7 @@ catch { Esito 'errore' $_.Exception.Message }
             .Replace("@@NOME@@", Quote(p.Name)).Replace("@@DRIVER@@", Quote(p.Driver))
             .Replace("@@OPZCOLORE@@", p.Color ? "psk:Color" : "psk:Monochrome")
             .Replace("@@ATTESOCOLORE@@", p.Color ? "Color" : "Monochrome")
-            .Replace("@@FRONTERETRO@@", op);
+            .Replace("@@FRONTERETRO@@", duplex);
         var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell\\v1.0\\powershell.exe"))
         {
             UseShellExecute = false, CreateNoWindow = true,

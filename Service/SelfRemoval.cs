@@ -4,13 +4,13 @@ using PiperAgent.Client;
 namespace PiperAgent.Service;
 
 /// <summary>
-/// SELF_REMOVE: il server ha chiesto la disinstallazione dell'agente (PC dismesso dalla dashboard). Il servizio copia
+/// Il server ha chiesto la disinstallazione dell'agente (PC dismesso dalla dashboard). Il servizio copia
 /// il proprio eseguibile fuori dalla sua cartella e da quella copia avvia la rimozione (--remove-self).
 /// </summary>
 public static class SelfRemoval
 {
     /// <summary>
-    /// This process-wide flag stops repeated SELF_REMOVE commands from starting more than one
+    /// This process-wide flag stops repeated removal requests from starting more than one
     /// removal; it is reset only when the start fails.
     /// </summary>
     private static bool _started;

@@ -10,7 +10,7 @@ namespace PiperAgent.Service;
 /// </summary>
 public static class UpdateManager
 {
-    private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEE4devQP8jtzAOQquoTJhHtCFJJ6eLl03h3eJsdtPiKVYoAn4dUByJQsRDPJ2aFfL+kftvcVUnhxvQ0tNIng+Lw==";
+    private const string PublicKey = UpdateVerifier.PublicKeyBase64;
 
     public static async Task TryAsync(ServerClient client, UpdateInfo offer, string currentVersion, FileLog log, CancellationToken ct)
     {
@@ -19,9 +19,9 @@ public static class UpdateManager
             // A version that cannot be parsed cannot be compared, so the offer is dropped without
             // a log.
             if (!Version.TryParse(currentVersion, out var current)) return;
-            var env = UpdateVerifier.Verify(offer.Manifest, offer.Signature, PublicKey);
-            var manifest = env.Manifest;
-            if (manifest is null) { log.Warn("Aggiornamento ignorato: " + env.Error + "."); return; }
+            var verified = UpdateVerifier.Verify(offer.Manifest, offer.Signature, PublicKey);
+            var manifest = verified.Manifest;
+            if (manifest is null) { log.Warn("Aggiornamento ignorato: " + verified.Error + "."); return; }
             // The offer fields are only hints: what counts is the signed manifest, and a mismatch
             // between the two drops the offer.
             if (!UpdateFiles.Same(manifest.Version, offer.Version) || !string.Equals(manifest.Sha256, offer.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -45,7 +45,7 @@ public static class UpdateManager
             // The partial file is deleted on every failure, so a .part file is never renamed into
             // a package.
             if (dl is null) { log.Warn("Scarico del pacchetto non riuscito: riprovo piu' tardi."); TryDelete(part); return; }
-            if (dl.Value.Item2 != manifest.Size || !string.Equals(dl.Value.Item1, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (dl.Value.Bytes != manifest.Size || !string.Equals(dl.Value.Sha256, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
             { log.Error("Il pacchetto scaricato non corrisponde al manifest firmato (impronta o dimensione diversa): scartato."); TryDelete(part); return; }
 
             // The rename happens only after size and SHA-256 match, so a file without the .part
