@@ -72,7 +72,7 @@ internal static class LocalAdminsCollector
                 var m = new LocalAdminMember
                 {
                     Name = orphan ? sid.Value : info.DomainAndName,
-                    Kind = orphan ? "unknown" : info.SidUsage == SidTypeUser ? "user" : usage is SidTypeGroup or SidTypeAlias or SidTypeWellKnownGroup ? "group" : "unknown",
+                    Kind = orphan ? "unknown" : usage == SidTypeUser ? "user" : usage is SidTypeGroup or SidTypeAlias or SidTypeWellKnownGroup ? "group" : "unknown",
                     Source = source,
                     BuiltInAdministrator = source == "local" && sid.Value.EndsWith("-500", StringComparison.Ordinal),
                 };

@@ -14,8 +14,7 @@ internal static class MonitorCollector
             var instance = Wmi.Str(o, "InstanceName") ?? "";
             // The value is returned as text decoded from the WMI ushort array.
             var mfg = Wmi.UShortText(o, "ManufacturerName"); // nomi PnP a 3 lettere: MS_ = monitor senza EDID valido (WMI sintetico)
-            // Entries with manufacturer "MS_" are skipped, as the trailing comment on the previous
-            // line explains.
+            // Entries with manufacturer "MS_" are skipped.
             if (mfg == "MS_") continue;
             result.Add(new MonitorInfo
             {

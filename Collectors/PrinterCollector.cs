@@ -17,7 +17,7 @@ internal static class PrinterCollector
     private static bool IsVirtual(string name, string? driver)
         => VirtualMarkers.Any(m => name.Contains(m, StringComparison.OrdinalIgnoreCase) || (driver?.Contains(m, StringComparison.OrdinalIgnoreCase) ?? false));
 
-    /// <summary>userHives: chiave hive sotto HKU → SID dell'utente.</summary>
+    /// <summary>userHives: chiave hive sotto HKU → utente.</summary>
     public static List<PrinterInfo> Collect(IReadOnlyDictionary<string, string> userHives)
     {
         var result = new List<PrinterInfo>();
@@ -36,15 +36,15 @@ internal static class PrinterCollector
 
         // HKU\{SID}\Printers\Connections: nei nomi delle connessioni ',' sostituisce '\'.
         using var hkUsers = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64);
-        foreach (var (hive, sid) in userHives)
+        foreach (var (hive, user) in userHives)
         {
-            var scope = "user:" + sid;
+            var scope = "user:" + user;
             string? defaultName = null;
             // The user's default printer is stored as "name,driver,port". Only the part before the
             // first comma is kept.
             using (var win = hkUsers.OpenSubKey($@"{hive}\Software\Microsoft\Windows NT\CurrentVersion\Windows"))
             {
-                if ((win?.GetValue("Device")) is string dev && dev.Length > 0) defaultName = dev.Split(',')[0];
+                if (win?.GetValue("Device") is string dev && dev.Length > 0) defaultName = dev.Split(',')[0];
             }
             using var connections = hkUsers.OpenSubKey($@"{hive}\Printers\Connections");
             if (connections is not null)

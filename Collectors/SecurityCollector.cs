@@ -47,7 +47,7 @@ internal static class SecurityCollector
         // These registry reads sit outside Sub, so an exception here escapes Collect instead of
         // being logged per check.
         using (var sb = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State"))
-            s.SecureBoot = sb?.GetValue("UEFISecureBootEnabled") is int v ? (bool?)(v == 1) : null;
+            s.SecureBoot = sb?.GetValue("UEFISecureBootEnabled") is int v ? v == 1 : null;
 
         Sub("Defender", errors, timings, () =>
         {
@@ -71,7 +71,7 @@ internal static class SecurityCollector
                 {
                     Name = name,
                     Enabled = state.HasValue ? (state.Value & 0x1000) != 0 : null, // 1000 = realtime protection on
-                    UpToDate = state.HasValue ? (bool?)((state.Value & 0x10) == 0) : null,
+                    UpToDate = state.HasValue ? (state.Value & 0x10) == 0 : null,
                 });
             }
         });

@@ -5,7 +5,7 @@ namespace PiperAgent.Collectors;
 internal static class Wmi
 {
     /// <summary>Runs a WQL query, returning each row as a property-name → value dictionary.</summary>
-    public static List<Dictionary<string, object?>>? Query(string scope, string query, int timeoutSeconds = 30)
+    public static List<Dictionary<string, object?>> Query(string scope, string query, int timeoutSeconds = 30)
     {
         var rows = new List<Dictionary<string, object?>>();
         // ReturnImmediately is false so the full result set is fetched within the timeout before
