@@ -84,7 +84,7 @@ public sealed class AgentState
             as System.Security.Principal.SecurityIdentifier;
         // A folder already owned by SYSTEM or Administrators keeps its content as is; any other
         // owner triggers the recursive reset below.
-        bool atWork = owner == system || owner == admins;
+        bool trustedOwner = owner == system || owner == admins;
         try
         {
             // Taking ownership can fail when the process lacks the privilege; the catch then still
@@ -97,7 +97,7 @@ public sealed class AgentState
         }
         // Outside the catch: a child that cannot be reset stops the write instead of leaving a
         // foreign file (a planted .tmp, say) with its own owner and ACL.
-        if (!atWork) ResetContent(dir, admins);
+        if (!trustedOwner) ResetContent(dir, admins);
     }
 
     private static DirectorySecurity Regole(System.Security.Principal.SecurityIdentifier system,

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace PiperAgent.Installer;
 
 /// In interattivo: popup modali (MessageBox). In --silent: stdout + nessun prompt.
-/// Non serve analisi l'`winforms` bundled per un pugno di finestre di dialogo.
+/// Non serve WinForms per un pugno di finestre di dialogo.
 public sealed class Ui
 {
     const uint MB_OKCANCEL       = 0x00000001;

@@ -49,7 +49,7 @@ public static class OrderManager
                     else
                     {
                         log.Info($"Ordine {order.Id} ({order.Action}): eseguo.");
-                        (outcome, detail) = order.Action == "installa-stampante"
+                        (outcome, detail) = order.Action == OrderVerifier.InstallPrinter
                             ? await PrinterInstaller.RunAsync(order.Printer, ct)
                             : ("rifiutato", "azione sconosciuta");
                         log.Info($"Ordine {order.Id}: {outcome} - {detail}");
